@@ -176,9 +176,9 @@ internal static class PortableLauncher {
       start.EnvironmentVariables["SMP_BUNDLE_ID"] = BundleId(app);
       start.EnvironmentVariables["SMP_BUNDLE_VERSION"] = version;
       start.EnvironmentVariables["SMP_BUNDLE_ROOT"] = versions;
-      using (Process self = Process.Start(start)) {
-        self.WaitForExit();
-        return self.ExitCode;
+      using (Process launched = Process.Start(start)) {
+        launched.WaitForExit();
+        return launched.ExitCode;
       }
     } catch (Exception error) {
       if (extractOnly) { Console.Error.WriteLine(error.Message); return 1; }
