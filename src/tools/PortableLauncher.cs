@@ -164,7 +164,7 @@ internal static class PortableLauncher {
           if (!HasWebView()) throw new IOException("Не удалось установить WebView2. Код " + installer.ExitCode);
         }
       }
-      string arguments = "--database " + Quote(Path.Combine(data, "servers.sqlite3")) + " --versions " + Quote(Path.Combine(data, "versions"));
+      string arguments = "--database " + Quote(Path.Combine(data, "servers.sqlite3")) + " --versions " + Quote(versions);
       if (releases.Length > 0) arguments += " --releases " + Quote(releases);
       ProcessStartInfo start = new ProcessStartInfo(launcher, arguments);
       start.UseShellExecute = false;
